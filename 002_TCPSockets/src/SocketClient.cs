@@ -157,7 +157,7 @@ namespace TCPSockets {
             }
         } 
         private void connect() {
-            if (socket.Connected)
+            if (socket != null && socket.Connected)
                 return;
             Connect(ipAddress,iPort);
         }
