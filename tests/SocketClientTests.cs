@@ -56,10 +56,9 @@ public class SocketClientTests
         using SocketClient client = new SocketClient("127.0.0.1", peer.Port);
         Assert.True(client.Connected());
 
-        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        int unusedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        int unusedPort;
+        using (EchoPeer closed = new EchoPeer())
+            unusedPort = closed.Port;
         ManualResetEventSlim error = new ManualResetEventSlim();
         using SocketClient refused = new SocketClient("", 0);
         refused.OnError += message => error.Set();
