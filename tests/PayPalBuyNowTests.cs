@@ -1,16 +1,23 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
 using PayPalHelper;
 using Xunit;
 
 public class PayPalBuyNowTests
 {
-    const string Form = "cmd=_s-xclick&hosted_button_id=HOSTED123&on0=Seed&os0=my-seed&on1=e-Mail&os1=buyer@example.com";
+    const string Form = "cmd=_s-xclick&hosted_button_id=HOSTED123&on0=Seed&os0=my-seed&on1=e-Mail&os1=buyer%40example.com";
 
     [Fact]
     public void ToStringBuildsTheBuyNowForm()
     {
         Assert.Equal(Form, new PayPalBuyNow("HOSTED123", "my-seed", "buyer@example.com").ToString());
+
+        // '&', '=', '+' and '%' in a value stay inside its field.
+        string[] fields = new PayPalBuyNow("HOSTED123", "50% off & more=+1", "buyer@example.com").ToString().Split('&');
+        Assert.Equal(6, fields.Length);
+        Assert.Equal("50% off & more=+1", WebUtility.UrlDecode(fields.Single(field => field.StartsWith("os0=")).Substring(4)));
     }
 
     [Fact]

@@ -15,16 +15,18 @@ public class SocketClientTests
     // send and receive callbacks wait for a free pool thread.
     static SocketClientTests() => ThreadPool.SetMinThreads(16, 16);
 
-    // An echo peer on 127.0.0.1: every connection gets back what it sends.
+    // An echo peer on 127.0.0.1: every connection gets back what it sends. It can begin to accept
+    // late, with a short backlog that holds off a connect until then.
     class EchoPeer : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 
-        public EchoPeer()
+        public EchoPeer(int backlog = int.MaxValue, int acceptAfter = 0)
         {
-            listener.Start();
+            listener.Start(backlog);
             Task.Run(async () =>
             {
+                await Task.Delay(acceptAfter);
                 while (true)
                 {
                     Socket peer = await listener.AcceptSocketAsync();
@@ -65,6 +67,20 @@ public class SocketClientTests
         refused.Connect("127.0.0.1", unusedPort);
         Assert.True(error.Wait(5000));
         Assert.False(refused.Connected());
+
+        // An async send to a refused port is reported, not thrown.
+        using SocketClient down = new SocketClient("127.0.0.1", unusedPort);
+        Assert.Null(down.Send(Bytes("lost"), true));
+
+        // A connect still pending when Send comes is kept: two waiting connects fill the backlog,
+        // so the client's first SYN is dropped until the peer accepts.
+        using EchoPeer slow = new EchoPeer(1, 500);
+        using TcpClient first = new TcpClient("127.0.0.1", slow.Port), second = new TcpClient("127.0.0.1", slow.Port);
+        using SocketClient pending = new SocketClient("127.0.0.1", slow.Port);
+        bool aborted = false;
+        pending.OnError += message => aborted = true;
+        Assert.Equal(Bytes("slow"), pending.Send(Bytes("slow"), false));
+        Assert.False(aborted);
     }
 
     [Fact]
@@ -97,6 +113,18 @@ public class SocketClientTests
         Assert.Null(client.Send(Bytes("async hello"), true));
         Assert.True(done.Wait(5000));
         Assert.Equal(Bytes("async hello"), received);
+
+        // When the peer closes, the loop reports it once and stops.
+        TcpListener closing = new TcpListener(IPAddress.Loopback, 0);
+        closing.Start();
+        using SocketClient left = new SocketClient("127.0.0.1", ((IPEndPoint)closing.LocalEndpoint).Port);
+        int reports = 0;
+        left.OnDataRecieved += bytes => Interlocked.Increment(ref reports);
+        left.Receive();
+        closing.AcceptSocket().Close();
+        closing.Stop();
+        Thread.Sleep(500);
+        Assert.Equal(1, reports);
     }
 
     [Fact]

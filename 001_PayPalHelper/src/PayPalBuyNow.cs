@@ -31,27 +31,27 @@ namespace PayPalHelper
 		{
 			// The getter returns the field with its form prefix, while the setter stores only the
 			// bare value.
-			get { return "&hosted_button_id=" + buttonID; }
+			get { return "&hosted_button_id=" + System.Net.WebUtility.UrlEncode(buttonID); }
 			set { buttonID = value; }
 		}
 
 		private string Seed
 		{
-			get { return "&on0=Seed&os0=" + seed; }
+			get { return "&on0=Seed&os0=" + System.Net.WebUtility.UrlEncode(seed); }
 			set { seed = value; }
 		}
 
 		private string EMail
 		{
-			get { return "&on1=e-Mail&os1=" + email; }
+			get { return "&on1=e-Mail&os1=" + System.Net.WebUtility.UrlEncode(email); }
 			set { email = value; }
 		}
 
 		public override string ToString()
 		{
 			// Each piece after Button carries its own leading '&', so this order yields
-			// "cmd=_s-xclick&hosted_button_id=...". Values go in as given, so an '&' or '=' inside
-			// one splits the field.
+			// "cmd=_s-xclick&hosted_button_id=...". Values are URL-encoded, so an '&' or '=' inside
+			// one stays in its field.
 			return Button + ButtonID + Seed + EMail;
 		}
 
@@ -69,8 +69,8 @@ namespace PayPalHelper
 				object url = Url;					// destination webpage url
 
                 string paramsToString = this.ToString();
-				// Passing post data to Navigate2 makes the browser send a POST; ASCII turns any
-				// non-ASCII character in the seed or e-mail into '?'.
+				// Passing post data to Navigate2 makes the browser send a POST; the URL-encoded
+				// form is plain ASCII.
 				object postdata = System.Text.Encoding.ASCII.GetBytes(paramsToString);	// POST params
 
 				object header = "Content-Type: application/x-www-form-urlencoded" +
@@ -97,7 +97,7 @@ namespace PayPalHelper
 				Param param = oParams[i];
 				// The '&' goes only between pairs; an empty array gives an empty string.
 				if (sParams.Length > 0) sParams += "&";
-				sParams += param.Name + "=" + param.Value;
+				sParams += param.Name + "=" + System.Net.WebUtility.UrlEncode(param.Value);
 			}
 			return sParams;
 		}

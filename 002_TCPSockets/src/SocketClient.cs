@@ -23,6 +23,7 @@ namespace TCPSockets {
         private Socket socket;
         int iPort;
         IPEndPoint remoteEP;
+        IAsyncResult connectResult;
         private byte[] responseBytes = null;
         #endregion
         #region Delegates
@@ -118,7 +119,7 @@ namespace TCPSockets {
                     connectDone = new ManualResetEvent(false);
                     Thread.Sleep(50);
                 }
-                socket.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), socket);
+                connectResult = socket.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), socket);
                 // The wait lasts at most iSleepTime ms. The connect can finish later in
                 // ConnectCallback, and this method does not report whether it succeeded.
                 connectDone.WaitOne(iSleepTime);               
@@ -132,11 +133,11 @@ namespace TCPSockets {
         {
             try
             {
-                // An existing connected socket is kept as it is. Any other socket is closed,
-                // because a new one is created with fresh timeouts.
+                // An existing connected socket, or one whose connect is still pending, is kept as
+                // it is. Any other socket is closed, because a new one is created with fresh timeouts.
                 if (socket != null)
                 {
-                    if (socket.Connected)
+                    if (socket.Connected || (connectResult != null && !connectResult.IsCompleted))
                         return;
                     socket.Close();
                 }
@@ -145,9 +146,9 @@ namespace TCPSockets {
                 socket.SendTimeout = 2000; socket.ReceiveTimeout = 5000;                    
                 
                 IPHostEntry ipHostInfo = Dns.GetHostEntry(ipAddres);
-                // Only the first resolved address is used, and the socket is IPv4 only. If that
-                // first address is IPv6, the connect fails and is reported through OnError.
-                IPAddress ipAddress = ipHostInfo.AddressList[0];
+                // The socket is IPv4 only, so the first IPv4 address resolved is used. A host with
+                // none is reported through OnError.
+                IPAddress ipAddress = ipHostInfo.AddressList.First(address => address.AddressFamily == AddressFamily.InterNetwork);
                 remoteEP = new IPEndPoint(ipAddress, iPort);
                 Reconnect();
             }
@@ -210,8 +211,15 @@ namespace TCPSockets {
         }
         private byte[] sendASync(byte[] bytes)
         {
-            onReturnMessage(string.Format("Sending {0} bytes to server " + socket.RemoteEndPoint.ToString(),bytes.Length));
-            socket.BeginSend(bytes, 0, bytes.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
+            try
+            {
+                onReturnMessage(string.Format("Sending {0} bytes to server " + socket.RemoteEndPoint.ToString(),bytes.Length));
+                socket.BeginSend(bytes, 0, bytes.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
+            }
+            catch (Exception ex)
+            {
+                onError(ex);
+            }
             return null;
         }
         private void SendCallback(IAsyncResult ar)
@@ -357,7 +365,7 @@ namespace TCPSockets {
                 }
             }
         }               
-        private void recieved(StateObject state) {
+        private void recieved(StateObject state, bool bReceiveAgain = true) {
             try
             {                
                 // All the data has arrived; put it in response.                
@@ -372,7 +380,7 @@ namespace TCPSockets {
             catch (Exception ex) {
                 onError(ex);
             }
-            finally { Receive(); }
+            finally { if (bReceiveAgain) Receive(); }
         }
         public void Receive()
         {
@@ -419,7 +427,7 @@ namespace TCPSockets {
                             bytesRead = 0;
                             // Calling recieved hands the assembled message to the host and then
                             // starts a fresh receive with a new StateObject, so reading goes on
-                            // until an error stops it.
+                            // until an error or a zero-byte read stops it.
                             recieved(state);
                         }
                         else
@@ -433,7 +441,9 @@ namespace TCPSockets {
                     }
                     catch (Exception ex) { onError(ex); }
                 }
-                else { recieved(state); }
+                // A zero-byte read means the peer has closed: what was gathered is handed on once,
+                // and no new receive is started.
+                else { recieved(state, false); }
             }
             catch (Exception ex) {
                 onError(ex);
