@@ -68,10 +68,9 @@ namespace PayPalHelper
 				// prepares navigation parameters ...
 				object url = Url;					// destination webpage url
 
-                string paramsToString = this.ToString();
 				// Passing post data to Navigate2 makes the browser send a POST; the URL-encoded
 				// form is plain ASCII.
-				object postdata = System.Text.Encoding.ASCII.GetBytes(paramsToString);	// POST params
+				object postdata = System.Text.Encoding.ASCII.GetBytes(this.ToString());	// POST params
 
 				object header = "Content-Type: application/x-www-form-urlencoded" +
 					Convert.ToChar(10) + Convert.ToChar(13);							// header
