@@ -358,9 +358,8 @@ namespace TCPSockets {
                         value.CopyTo(b, ilenght);
                         responseBytes = b;
                     }
-                    catch (Exception ex)
+                    catch
                     {
-                        string s = ex.Message;
                     }
                 }
             }
@@ -394,7 +393,7 @@ namespace TCPSockets {
                 state.workSocket = socket;
                 
                 // Begin receiving the data from the remote device.  
-                socket.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,new AsyncCallback(receiveCallback), state);                
+                socket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None,new AsyncCallback(receiveCallback), state);                
             }
             catch (Exception ex) {
                 onError(ex);
